@@ -21,6 +21,36 @@ namespace SOLNOTEC.SDK.Platform
 		
 		#endregion
 
+		public CPLLCSDKPairedAppliance(CPLLCSDKPlatform owner, SOLNOTECApplianceDevice device, bool testing = false)
+			: base(owner, device.ID)
+		{
+			Device = device;
+			juraDevice = device;
+
+			Base = this;
+			Entity = this;
+
+			_module = EXT_NAME;
+
+			isTesting = testing;
+			Settings.isTesting = testing;
+
+			UxCategory = DeviceUxCategory.Appliance;
+			Settings.ui = UI_APPLIANCE;
+			Settings.isDevice = true;
+			Settings.uiTitle = device.applianceType;
+			Settings.hasActions = true;
+			Settings.hasEvents = true;
+
+			Settings.promptScreen = true;
+			Settings.defHome = false;
+			Settings.defRoom = true;
+
+			juraDeviceEntity = new CPLLCSDKDeviceAppliance(Base, juraDevice);
+			juraDeviceEntity.establishAttributes(ApplyConfigurationItems);
+			juraDeviceEntity.establishProperties();
+		}
+
 		#region Overrides
 
 		public override string ToString()

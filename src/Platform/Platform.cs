@@ -74,16 +74,16 @@ namespace SOLNOTEC.SDK.Jura.Platform
         {
             onConsole?.Invoke("Platform.configure()");
             
-            inputs(new CPLLCIO(_inputs, _outputs)); 
-            if (true == isDebug())
+            setIO(new CPLLCIO(getControllerArgs(), getAttributes())); 
+            if (true == isDebugging())
             {
-                connector().onConsole = toConsole;
+                getIO().onConsole = toConsole;
             }
-            connector().onException = onException;
-            connector().addStep("config");
-            connector().addLM(claud.URL);
+            getIO().onException = onException;
+            getIO().addStep("config");
+            getIO().addLM(claud.URL);
             
-            connector().addString
+            getIO().addString
             (
                 _STR_ADDRESS, 
                 _STR_ADDRESS_NAME, 
@@ -92,7 +92,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
                 false, 
                 false
             );            
-            connector().addString
+            getIO().addString
             (
                 _STR_KEY, 
                 _STR_KEY_NAME, 
@@ -101,7 +101,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
                 false, 
                 false
             );
-            connector().addBoolean
+            getIO().addBoolean
             (
                 _BOOL_TEST, 
                 _BOOL_TEST_NAME,
@@ -110,7 +110,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
                 false, 
                 false
             );
-            connector().addString
+            getIO().addString
             (
                 _STR_APP_DRINKS, 
                 _STR_APP_DRINKS_NAME,
@@ -121,17 +121,17 @@ namespace SOLNOTEC.SDK.Jura.Platform
             );
 
             // internal state (saved in controller)
-            connector().addSaved<string>(_SAVED_JURA_KEYS, _VALUE_EMPTY_STR);
+            getIO().addSaved<string>(_SAVED_JURA_KEYS, _VALUE_EMPTY_STR);
             
-            CPLLCIO.fillIn(connector().Args.Definition.Items);
+            CPLLCIO.fillIn(getIO().Args.Definition.Items);
             ConfigurationController =
                 new DelegateDataDrivenConfigurationController(
-                    connector().Args,
+                    getIO().Args,
                     ApplyConfigurationItems,
                     null,
                     null
                 );            
-            connector().ConfigurationController = ConfigurationController;
+            getIO().ConfigurationController = ConfigurationController;
         }
         
         private void configureJura()
@@ -153,7 +153,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
             onConsole?.Invoke("Platform.getSavedIds()");
 
             var saved = new Dictionary<string, string>();
-            var line = connector().getSaved<string>(_SAVED_JURA_KEYS, _VALUE_EMPTY_STR) ?? _VALUE_EMPTY_STR;
+            var line = getIO().getSaved<string>(_SAVED_JURA_KEYS, _VALUE_EMPTY_STR) ?? _VALUE_EMPTY_STR;
             var lines = line.Split('\n');
 
             foreach (var assignment in lines)
@@ -182,7 +182,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
 
                     _jura_keys[_id] = _access_key ?? _VALUE_EMPTY_STR;
                         
-                    connector().storeSaved<string>
+                    getIO().storeSaved<string>
                     (
                         _SAVED_JURA_KEYS, 
                         string.Join(
@@ -205,7 +205,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
             onConsole?.Invoke("Platform.getDrinkNames()");
 
             var drinks = new Dictionary<int, String>();
-            var line = connector().getString(_STR_APP_DRINKS);
+            var line = getIO().getString(_STR_APP_DRINKS);
             var rows = line.Split(_COMMA_SEMICOLON, StringSplitOptions.RemoveEmptyEntries);
 
             foreach (var row in rows)
@@ -256,9 +256,9 @@ namespace SOLNOTEC.SDK.Jura.Platform
                         stepId == _STEP_CONFIG
                     );
 
-                bool isTesting = connector().getBool(_BOOL_TEST);
+                bool isTesting = getIO().getBool(_BOOL_TEST);
 
-                if (configurationCompleted && pairedDict().Count == 0)
+                if (configurationCompleted && getPairedDevices().Count == 0)
                 {
                     // if we weren't just linked (re-initializing) scan for jura
                     if (!didScanStart || isTesting || isAppLinkChanged())
@@ -293,12 +293,12 @@ namespace SOLNOTEC.SDK.Jura.Platform
             try
             {
                 // query
-                var addresses = connector().getString(_STR_ADDRESS).Split(_COMMA_SEMICOLON_SPACE, StringSplitOptions.RemoveEmptyEntries);
+                var addresses = getIO().getString(_STR_ADDRESS).Split(_COMMA_SEMICOLON_SPACE, StringSplitOptions.RemoveEmptyEntries);
 
                 // saved keys by id, for machines paired before
                 var saved = getSavedJuraDevices();
 
-                var key = connector().getString(_STR_KEY).Trim();
+                var key = getIO().getString(_STR_KEY).Trim();
 
                 lock (juraDeviceLock)
                 {
@@ -326,7 +326,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
             {
                 if (device is JuraMachine jd && !filterPairedDevice(device))
                 {
-                    var juraDevice = new CPLLCSDKPairedAppliance(this, jd, isDebug());
+                    var juraDevice = new CPLLCSDKPairedAppliance(this, jd, isDebugging());
                     lock (juraDevices)
                     {
                         juraDevices[jd.ID] = juraDevice;
@@ -386,7 +386,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
         
         private bool isInputChanged(string key)
         {
-            return inputsDict().ContainsKey(key) && inputsDict()[key].Changed;
+            return getAttributes().ContainsKey(key) && getAttributes()[key].Changed;
         }
         
         #endregion

@@ -541,7 +541,7 @@ namespace SOLNOTEC.Devices
         /* Codes of the drinks on offer, as kept in the credential. */
         public string drinkCodes
         {
-            get { lock (_lock) { return string.Join(",", _drinks.Select(d => d.code.ToString())); } }
+            get { lock (_lock) { return string.Join(",", _drinks.Select(d => d.code.ToString("X2"))); } }
         }
 
         void setDrinks(string list)
