@@ -68,8 +68,6 @@ namespace Crestron.DeviceDrivers.EntityModel
             return command != null;
         }
 
-        public IList<string> Commands { get { lock (commands) return commands.Keys.ToList(); } }
-
         public virtual void Dispose() { }
     }
 }

@@ -34,7 +34,6 @@ namespace SOLNOTEC.SDK.Platform {
 		#endregion
 
 		#region Fields
-		private readonly CPLLCSDKPlatform owner;
 		private readonly CPLLCIO io;
 		protected string _module = EXT_NAME;
 		protected string _name = string.Empty;
@@ -50,7 +49,6 @@ namespace SOLNOTEC.SDK.Platform {
 		#endregion
 
 		public CPLLCSDKPlatformExtension(CPLLCSDKPlatform owner, string id) : base(id) {
-			this.owner = owner;
 			this.io = new CPLLCIO(DataDrivenConfigurationControllerArgs.FromResources(owner.getCreationArgs(), owner.getResources(), id), new Dictionary<string, ICPLLCAttribute>());
 		}
 
@@ -64,7 +62,6 @@ namespace SOLNOTEC.SDK.Platform {
 		public bool isTesting { get; set; }
 		public bool isLicensed { get; set; }
 		public bool hasApplied { get; private set; }
-		public CPLLCSDKPlatform Owner => this.owner;
 		public CPLLCIO getIO() { return this.io; }
 		#endregion
 

@@ -11,6 +11,7 @@ namespace SOLNOTEC.Devices
     {
         /* The query a machine answers with its identity datagram. */
         static readonly byte[] cQuery = { 0x00, 0x00, 0x05, 0xF3 };
+        const int cDiscoverySeconds = 2;
 
         readonly Dictionary<string, JuraMachine> _machines = new Dictionary<string, JuraMachine>();
 
@@ -18,7 +19,6 @@ namespace SOLNOTEC.Devices
 
         public Dictionary<int, string> drinkNames = new Dictionary<int, string>();
         public string connectionName = string.Empty;
-        public int discoverySeconds = 2;
 
         public Action<string, Exception> onException;
         public Action<string> onError;
@@ -94,7 +94,7 @@ namespace SOLNOTEC.Devices
             {
                 using (UdpClient udp = new UdpClient())
                 {
-                    udp.Client.ReceiveTimeout = discoverySeconds * 1000;
+                    udp.Client.ReceiveTimeout = cDiscoverySeconds * 1000;
                     udp.Send(cQuery, cQuery.Length, m.Address, m.Port);
                     IPEndPoint from = null;
                     JuraFound found = JuraFound.parse(m.Address, udp.Receive(ref from));

@@ -15,33 +15,22 @@ namespace SOLNOTEC.License
         }
 
         public Action onLicensed;
-        public Action<string> onConsole;
-        public Action<string, Exception> onException;
 
         public bool isLicensed { get; private set; }
 
         public void setID(string product)
         {
-            onConsole?.Invoke("License Key ID: " + product);
             _product = product ?? string.Empty;
         }
 
         /* A changed licence ID that is this processor's key for the product is kept as an entry. */
         public void applyKey(bool licensed, bool changed, string licenseID)
         {
-            onConsole?.Invoke("License Key Apply, licensed: " + licensed + ", changed: " + changed);
-            try
+            var id = SOLNOTECLicenseFiles.fileKey(licenseID);
+            if (licensed && changed && id == keyFor(_product))
             {
-                var id = SOLNOTECLicenseFiles.fileKey(licenseID);
-                if (licensed && changed && id == keyFor(_product))
-                {
-                    SOLNOTECLicenseFiles.ensureDirs();
-                    SOLNOTECLicenseFiles.writeFlag(SOLNOTECLicensePaths.cExtensions, SOLNOTECLicenseFiles.entryName(_product, id));
-                }
-            }
-            catch (Exception e)
-            {
-                onException?.Invoke("License Key Apply", e);
+                SOLNOTECLicenseFiles.ensureDirs();
+                SOLNOTECLicenseFiles.writeFlag(SOLNOTECLicensePaths.cExtensions, SOLNOTECLicenseFiles.entryName(_product, id));
             }
             refresh();
         }
@@ -68,7 +57,6 @@ namespace SOLNOTEC.License
 
         private bool check()
         {
-            onConsole?.Invoke("License Key Check: " + _product);
             if (SOLNOTECLicenseFiles.licenseRequired(_assembly) == false)
             {
                 return true;

@@ -6,7 +6,7 @@ namespace SOLNOTEC.Support
     {
         public Action<string> displayMessage;
 
-        public bool isRunning { get; private set; }
+        private bool isRunning;
 
         public void Start()
         {
