@@ -127,7 +127,8 @@ public class JuraTests
                 Assert.Equal(new[] { "My Shot", "Big Cup", "Cappuccino", "Hot Water" }, jm.programs);
                 var shot = jm.find("My Shot");
                 Assert.Equal(new[] { 2, 15, 80, 3 }, new[] { shot.code, shot.waterMin, shot.waterMax, shot.count });
-                Assert.Equal(120, jm.find("Cappuccino").milkMax);
+                Assert.False(shot.hasMilk || shot.hasFoam);
+                Assert.Equal(new[] { 0, 120 }, new[] { jm.find("Cappuccino").milkMin, jm.find("Cappuccino").milkMax });
                 Assert.Equal(new[] { 7, 80, 60, 40 }, new[] { jm.totalDrinks, jm.cleaningPercent, jm.filterPercent, jm.descalePercent });
             }
         }
