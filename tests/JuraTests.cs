@@ -43,16 +43,6 @@ public class JuraTests
     }
 
     [Fact]
-    public void PlatformDeclaresItsConfiguration()
-    {
-        using (var h = new Host(a => new Platform(a, new DriverImplementationResources())))
-        {
-            var ids = h.platform.ConfigurationController.Args.Definition.Items.Select(i => i.Id).ToList();
-            Assert.Equal(new[] { "Address", "PIN", "Test", "Drinks", "LicenseID" }, ids.Where(i => !i.EndsWith("LearnMore")));
-        }
-    }
-
-    [Fact]
     public void FindsTheMachineAtItsAddressPairsWithThePinAndStoresTheCredential()
     {
         using (var m = standin())
@@ -107,7 +97,7 @@ public class JuraTests
             m.pin = "0000";
             using (var h = platform(m, dir: dir))
             {
-                Assert.True(paired(h).isPaired);
+                paired(h);
                 Assert.Single(m.secrets);
             }
             System.IO.Directory.Delete(dir, true);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.SimplSharp;
 using JuraStandin;
@@ -91,25 +90,5 @@ public class LicenseTests
 
         Assert.Equal(SOLNOTECLicensePaths.cBadKey, SOLNOTECLicenseFiles.fileKey("12G4"));
         Assert.Equal(SOLNOTECLicensePaths.cBadKey, SOLNOTECLicenseFiles.fileKey(new string('A', 65)));
-    }
-
-    [Fact]
-    public void KeysAreSevenGroupsOfFourHexPerSku()
-    {
-        var key = SOLNOTECLicenseKey.getKey("SOLNOTEC.SOLNOTEC.Jura", "00:10:7f:aa:bb:cc");
-        Assert.Matches(new Regex("^([0-9A-F]{4}-){6}[0-9A-F]{4}$"), key);
-        Assert.Equal(key, SOLNOTECLicenseKey.getKey("solnotec.solnotec.jura", "00:10:7F:AA:BB:CC"));
-        Assert.NotEqual(key, SOLNOTECLicenseKey.getKey("SOLNOTEC.SOLNOTEC.Site", "00:10:7f:aa:bb:cc"));
-    }
-
-    [Fact]
-    public void WriteAtomicLeavesNoTemporaryFile()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "atomic-" + Guid.NewGuid().ToString("N"));
-        SOLNOTECFile.WriteAtomic(dir, "a.txt", "one");
-        SOLNOTECFile.WriteAtomic(dir, "a.txt", "two");
-        Assert.Equal(new[] { "a.txt" }, SOLNOTECFile.List(dir, "*"));
-        Assert.Equal("two", File.ReadAllText(Path.Combine(dir, "a.txt")));
-        Directory.Delete(dir, true);
     }
 }

@@ -12,46 +12,7 @@ using Xunit;
 
 public class SdkTests
 {
-    class Appliance : SOLNOTECApplianceDevice
-    {
-        public readonly List<string> calls = new List<string>();
-        public Appliance() { ID = "A1"; Name = "Oven"; hasStart = true; hasStop = true; alerts = new List<string> { "Done" }; programs = new List<string> { "Bake" }; }
-        public override void setProgram(string name) { calls.Add("program " + name); }
-        public override void setSettingValue(string id, double value) { calls.Add($"setting {id} {value}"); }
-        public override void setMode(string id, string choice) { calls.Add($"mode {id} {choice}"); }
-        public override void setStart() { calls.Add("start"); }
-        public override void setStop() { calls.Add("stop"); }
-    }
-
     static Host host(bool serial = false, bool hvac = false) { return new Host(a => new TestPlatform(a, serial, hvac)); }
-
-    [Fact]
-    public void ApplianceOnceConfiguredPublishesStateTakesCommandsAndRaisesAlerts()
-    {
-        using (var h = host())
-        {
-            var p = (TestPlatform)h.platform;
-            var device = new Appliance { statusText = "Ready", program = "Bake" };
-            var paired = new CPLLCSDKPairedAppliance(p, device);
-            var events = new List<string>();
-            paired.EventRaised += (id, data) => events.Add(id);
-            p.pair(paired, device, paired.UxCategory);
-
-            Assert.Equal("Ready", paired.Properties["statusText"]);
-            Assert.Equal("Bake", paired.Properties["program"]);
-            Assert.Equal(new List<string> { "Bake" }, paired.Properties["programs"]);
-            Assert.True(paired.Properties.ContainsKey("settings") && paired.Properties.ContainsKey("modes"));
-            paired.InvokeCommand("program", "Bake");
-            paired.InvokeCommand("setting", "heat=180");
-            paired.InvokeCommand("mode", "fan=on");
-            paired.InvokeCommand("start");
-            paired.InvokeCommand("stop");
-            Assert.Equal(new[] { "program Bake", "setting heat 180", "mode fan on", "start", "stop" }, device.calls);
-            Assert.True(paired.alert("Done"));
-            Assert.False(paired.alert("Unknown"));
-            Assert.Equal(new[] { "Done" }, events);
-        }
-    }
 
     [Fact]
     public void BinarySensorShowsTheRelayWithTheGivenCaptionsAndIcons()

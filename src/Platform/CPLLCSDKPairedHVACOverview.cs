@@ -29,7 +29,7 @@ namespace SOLNOTEC.SDK.Platform
 			Settings.ui = UI_HVAC;
 			Settings.uiTitle = device.Name;
 
-			ConfigurationController = getIO().ConfigurationController = new DelegateDataDrivenConfigurationController(getIO().Args, ApplyConfigurationItems, null, null);
+			ConfigurationController = new DelegateDataDrivenConfigurationController(getIO().Args, ApplyConfigurationItems, null, null);
 		}
 
 		public void addDevice(CPLLCHVACDevice device)

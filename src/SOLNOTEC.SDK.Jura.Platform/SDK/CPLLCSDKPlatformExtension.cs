@@ -21,7 +21,6 @@ namespace SOLNOTEC.SDK.Platform {
 		public const string UI_SWITCH = "switch";
 		public const string UI_APPLIANCE = "appliance";
 		public const string UI_HVAC = "hvac";
-		public const string _STEP_CONFIG = "config";
 		public const string _STEP_PROPERTIES = "properties";
 		public const string _OPEN_CLOSED = "OpenClosed";
 		public const string _BUTTON = "Button";

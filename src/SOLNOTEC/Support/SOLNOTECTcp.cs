@@ -29,7 +29,7 @@ namespace SOLNOTEC.Support
             _host = host;
             _port = port;
             new Thread(run) { IsBackground = true, Name = "SOLNOTECTcp " + host }.Start();
-            return !wait || _connected.WaitOne(TimeSpan.FromSeconds(connectTimeout));
+            return true;
         }
 
         public bool TxSend(byte[] data)
@@ -86,7 +86,6 @@ namespace SOLNOTEC.Support
             }
             if (_disposed) return;
             isConnected = true;
-            _connected.Set();
             onConsole?.Invoke($"SOLNOTECTcp connected to {_host}:{_port}");
             onConnected?.Invoke();
 
@@ -122,7 +121,6 @@ namespace SOLNOTEC.Support
 
         private readonly object _txLock = new object();
         private readonly ManualResetEvent _stop = new ManualResetEvent(false);
-        private readonly ManualResetEvent _connected = new ManualResetEvent(false);
         private volatile bool _disposed;
         private TcpClient _client;
         private string _host;

@@ -46,7 +46,7 @@ namespace SOLNOTEC.SDK.Device {
 			if (s.promptIcons) io.addBoolean("Icons", "Icons", "Show state icons", true, false, false);
 			if (s.promptFields) io.addString("TextOn", "Text On", "Caption when on / closed", s.textClose, false, false);
 			if (s.promptFields) io.addString("TextOff", "Text Off", "Caption when off / open", s.textOpen, false, false);
-			this.owner.ConfigurationController = io.ConfigurationController = new DelegateDataDrivenConfigurationController(io.Args, apply, null, null);
+			this.owner.ConfigurationController = new DelegateDataDrivenConfigurationController(io.Args, apply, null, null);
 		}
 
 		/// <summary>
