@@ -8,6 +8,7 @@ using JuraStandin;
 using SOLNOTEC.Devices;
 using SOLNOTEC.SDK.Jura.Platform;
 using SOLNOTEC.SDK.Platform;
+using SOLNOTEC.Support;
 using Xunit;
 
 /* The driver against the Jura machine stand-in on loopback, joined as Crestron Home joins it. */
@@ -87,12 +88,21 @@ public class JuraTests
     public void SavedCredentialReconnectsWithoutPairing()
     {
         using (var m = standin())
+        using (var other = new JuraCoffeeMachine { serial = 4712 })
         {
             var dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jura-reconnect-" + Guid.NewGuid().ToString("N"));
+            string saved;
             using (var h = platform(m, dir: dir))
             {
-                paired(h);
+                var jm = paired(h);
                 Host.waitFor(() => h.platform.ConfigurationController.Stored.ContainsKey("JuraKeys"));
+                saved = jm.ID + "=" + jm.credential;
+            }
+            other.Start();
+            using (var h = platform(other, dir: dir))
+            {
+                var jm = paired(h);
+                Host.waitFor(() => h.platform.ConfigurationController.Stored["JuraKeys"] == saved + ",\n" + jm.ID + "=" + jm.credential);
             }
             m.pin = "0000";
             using (var h = platform(m, dir: dir))
@@ -201,6 +211,21 @@ public class JuraTests
             Host.waitFor(() => jm.isPaired && jm.isAvailable, 60);
             Assert.Single(m.secrets);
         }
+    }
+
+    [Fact]
+    public void TcpLinkWaitsForItsConnectionAndDropsAPeerSilentAfterAHeartbeat()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var dropped = false;
+        using (var tcp = new SOLNOTECTcp { heartbeatInterval = 1, heartbeatTimeout = 2, onDisconnected = () => dropped = true })
+        {
+            Assert.True(tcp.Link("127.0.0.1", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port, true));
+            Assert.True(tcp.TxSend(new byte[] { 1 }));
+            Host.waitFor(() => dropped, 10);
+        }
+        listener.Stop();
     }
 
     [Fact]

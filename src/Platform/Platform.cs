@@ -154,7 +154,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
 
             var saved = new Dictionary<string, string>();
             var line = getIO().getSaved<string>(_SAVED_JURA_KEYS, _VALUE_EMPTY_STR) ?? _VALUE_EMPTY_STR;
-            var lines = line.Split('\n');
+            var lines = line.Split(_COMMA_NEWLINE);
 
             foreach (var assignment in lines)
             {

@@ -82,6 +82,10 @@ namespace SOLNOTEC.License
             {
                 startLog();
             }
+            else
+            {
+                Logger.Stop();
+            }
 
             onChanged?.Invoke(on);
         }

@@ -29,7 +29,7 @@ namespace SOLNOTEC.Support
             _host = host;
             _port = port;
             new Thread(run) { IsBackground = true, Name = "SOLNOTECTcp " + host }.Start();
-            return true;
+            return !wait || SpinWait.SpinUntil(() => isConnected, TimeSpan.FromSeconds(connectTimeout));
         }
 
         public bool TxSend(byte[] data)
@@ -95,7 +95,7 @@ namespace SOLNOTEC.Support
             var awaiting = false;
             while (!_disposed)
             {
-                if (heartbeatInterval > 0 && (DateTime.Now - lastBeat).TotalSeconds >= heartbeatInterval)
+                if (heartbeatInterval > 0 && !awaiting && (DateTime.Now - lastBeat).TotalSeconds >= heartbeatInterval)
                 {
                     lastBeat = DateTime.Now;
                     awaiting = true;

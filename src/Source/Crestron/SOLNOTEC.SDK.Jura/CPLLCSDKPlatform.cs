@@ -378,6 +378,9 @@ namespace SOLNOTEC.SDK.Platform {
 			// Free the debug switch.
 			this.getDebugSwitch()?.Dispose();
 
+			// Stop the auto-pair timer.
+			this.pairTimer?.Dispose();
+
 			base.Dispose();
 		}
 
@@ -485,8 +488,8 @@ namespace SOLNOTEC.SDK.Platform {
 			paired.Link();
 
 			// Record SOLNOTEC to Paired Device Driver mapping and 'Ux'.
-			this.getPairedDevices().Add(device.ID, paired);
 			lock (registerLock) {
+				this.getPairedDevices().Add(device.ID, paired);
 				// This Dictionary is specifically for determining whether we should check Paired Device Driver Eligibility for a device.  Therefore I can have a Light Relay be a Relay.
 				this.uxCategories[device.ID] = ux;
 			}
@@ -533,7 +536,8 @@ namespace SOLNOTEC.SDK.Platform {
 			// Don't lock so far as to invoke external events while locked.
 			try {
 				lock (this.edgeLock) {
-					var ids = this.getPairedDevices().Keys.ToList();
+					List<string> ids;
+					lock (registerLock) ids = this.getPairedDevices().Keys.ToList();
 					foreach (var key in ids) {
 						var current = ((CPLLCSDKPlatformExtension)this.getPairedDevices()[key]).Device;
 						var relay = (current as SOLNOTECRelayAsLight);
@@ -578,7 +582,7 @@ namespace SOLNOTEC.SDK.Platform {
 
 			// Deactivate
 			this.ManagedDevices.Remove(d.ControllerId);
-			this.getPairedDevices().Remove(key);
+			lock (registerLock) this.getPairedDevices().Remove(key);
 			this.onEnd();
 
 			Thread.Sleep(2000);
@@ -813,7 +817,7 @@ namespace SOLNOTEC.SDK.Platform {
 
 			// Deactivate
 			this.ManagedDevices.Remove(paired.ControllerId);
-			this.getPairedDevices().Remove(paired.Device.ID);
+			lock (registerLock) this.getPairedDevices().Remove(paired.Device.ID);
 		}
 
 		/// <summary>
