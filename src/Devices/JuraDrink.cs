@@ -26,25 +26,25 @@ namespace SOLNOTEC.Devices
             }
         public static readonly Dictionary<int, string> cNames = new Dictionary<int, string>
             {
-            { 1, ac.he(-377356739) },
-            { 2, ac.he(-377359923) },
-            { 3, ac.he(-377359908) },
-            { 4, ac.he(-377359919) },
-            { 5, ac.he(-377359874) },
-            { 6, ac.he(-377359988) },
-            { 7, ac.he(-377359979) },
-            { 8, ac.he(-377359937) },
-            { 10, ac.he(-377360049) },
-            { 13, ac.he(-377360038) },
-            { 15, ac.he(-377360022) },
-            { 17, ac.he(-377360009) },
-            { 18, ac.he(-377360123) },
-            { 19, ac.he(-377360110) },
-            { 40, ac.he(-377360094) },
-            { 41, ac.he(-377360078) },
-            { 45, ac.he(-377360186) },
-            { 46, ac.he(-377360170) },
-            { 48, ac.he(-377360153) }
+            { 1, JuraTexts.text(-377356739) },
+            { 2, JuraTexts.text(-377359923) },
+            { 3, JuraTexts.text(-377359908) },
+            { 4, JuraTexts.text(-377359919) },
+            { 5, JuraTexts.text(-377359874) },
+            { 6, JuraTexts.text(-377359988) },
+            { 7, JuraTexts.text(-377359979) },
+            { 8, JuraTexts.text(-377359937) },
+            { 10, JuraTexts.text(-377360049) },
+            { 13, JuraTexts.text(-377360038) },
+            { 15, JuraTexts.text(-377360022) },
+            { 17, JuraTexts.text(-377360009) },
+            { 18, JuraTexts.text(-377360123) },
+            { 19, JuraTexts.text(-377360110) },
+            { 40, JuraTexts.text(-377360094) },
+            { 41, JuraTexts.text(-377360078) },
+            { 45, JuraTexts.text(-377360186) },
+            { 46, JuraTexts.text(-377360170) },
+            { 48, JuraTexts.text(-377360153) }
             };
         private static readonly HashSet<int> nonCoffeeCodes = new HashSet<int>
             {
@@ -87,7 +87,7 @@ namespace SOLNOTEC.Devices
             {
             string s;
             if (!cNames.TryGetValue(code, out s))
-                return string.Format(ac.he(-377360143), code);
+                return string.Format(JuraTexts.text(-377360143), code);
             return s;
             }
         public static int middle(int min, int max, int step)
@@ -101,21 +101,21 @@ namespace SOLNOTEC.Devices
             {
             var l = new List<string>
                 {
-                string.Format(ac.he(-377360228), code, name, count)
+                string.Format(JuraTexts.text(-377360228), code, name, count)
 			        };
             if (hasWater)
-                l.Add(string.Format(ac.he(-377360217), waterMin, waterMax));
+                l.Add(string.Format(JuraTexts.text(-377360217), waterMin, waterMax));
             if (hasMilk)
-                l.Add(string.Format(ac.he(-377360306), milkMin, milkMax));
+                l.Add(string.Format(JuraTexts.text(-377360306), milkMin, milkMax));
             if (hasFoam)
-                l.Add(string.Format(ac.he(-377360293), foamMin, foamMax));
+                l.Add(string.Format(JuraTexts.text(-377360293), foamMin, foamMax));
             if (hasBypass)
-                l.Add(string.Format(ac.he(-377360284), bypassMin, bypassMax));
+                l.Add(string.Format(JuraTexts.text(-377360284), bypassMin, bypassMax));
             if (hasMilkBreak)
-                l.Add(string.Format(ac.he(-377360372), milkBreakMin, milkBreakMax));
+                l.Add(string.Format(JuraTexts.text(-377360372), milkBreakMin, milkBreakMax));
             if (!hasLimits)
-                l.Add(ac.he(-377360365));
-            return string.Join(ac.he(-377356291), l);
+                l.Add(JuraTexts.text(-377360365));
+            return string.Join(JuraTexts.text(-377356291), l);
             }
         }
     public class JuraFound
@@ -170,7 +170,7 @@ namespace SOLNOTEC.Devices
 			}
 		public override string ToString()
 			{
-			return string.Format(ac.he(-377360324),
+			return string.Format(JuraTexts.text(-377360324),
 			    address, name, firmware, article, serial);
 			}
 		}

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace SOLNOTEC.Devices
 {
     /* The texts JuraDrink asks for by number: drink names and report formats. */
-    public static class ac
+    public static class JuraTexts
     {
         static readonly Dictionary<int, string> texts = new Dictionary<int, string>
         {
@@ -41,7 +41,7 @@ namespace SOLNOTEC.Devices
             { -377360324, "{0}: {1}, firmware {2}, article {3}, serial {4}" }
         };
 
-        public static string he(int id)
+        public static string text(int id)
         {
             string s;
             return texts.TryGetValue(id, out s) ? s : string.Empty;
