@@ -7,20 +7,20 @@ namespace SOLNOTEC.Devices
     {
     public class JuraDrink
         {
-        private int zw;
-        private int zy;
-        private bool zz;
-        private string zx = string.Empty;
-        private int aaa = -1;
-        private int aab = -1;
-        private int aac = -1;
-        private int aad = -1;
-        private int aae = -1;
-        private int aaf = -1;
-        private int aag = -1;
-        private int aah = -1;
-        private int aai = -1;
-        private int aaj = -1;
+        private int _code;
+        private int _count;
+        private bool _hasLimits;
+        private string _name = string.Empty;
+        private int _waterMin = -1;
+        private int _waterMax = -1;
+        private int _milkMin = -1;
+        private int _milkMax = -1;
+        private int _foamMin = -1;
+        private int _foamMax = -1;
+        private int _bypassMin = -1;
+        private int _bypassMax = -1;
+        private int _milkBreakMin = -1;
+        private int _milkBreakMax = -1;
         public JuraDrink()
             {
             }
@@ -56,20 +56,20 @@ namespace SOLNOTEC.Devices
             {
             13, 45
         };
-        public int code { get { return zw; } set { zw = value; } }
-        public string name { get { return zx; } set { zx = value; } }
-        public int count { get { return zy; } set { zy = value; } }
-        public bool hasLimits { get { return zz; } set { zz = value; } }
-        public int waterMin { get { return aaa; } set { aaa = value; } }
-        public int waterMax { get { return aab; } set { aab = value; } }
-        public int milkMin { get { return aac; } set { aac = value; } }
-        public int milkMax { get { return aad; } set { aad = value; } }
-        public int foamMin { get { return aae; } set { aae = value; } }
-        public int foamMax { get { return aaf; } set { aaf = value; } }
-        public int bypassMin { get { return aag; } set { aag = value; } }
-        public int bypassMax { get { return aah; } set { aah = value; } }
-        public int milkBreakMin { get { return aai; } set { aai = value; } }
-        public int milkBreakMax { get { return aaj; } set { aaj = value; } }
+        public int code { get { return _code; } set { _code = value; } }
+        public string name { get { return _name; } set { _name = value; } }
+        public int count { get { return _count; } set { _count = value; } }
+        public bool hasLimits { get { return _hasLimits; } set { _hasLimits = value; } }
+        public int waterMin { get { return _waterMin; } set { _waterMin = value; } }
+        public int waterMax { get { return _waterMax; } set { _waterMax = value; } }
+        public int milkMin { get { return _milkMin; } set { _milkMin = value; } }
+        public int milkMax { get { return _milkMax; } set { _milkMax = value; } }
+        public int foamMin { get { return _foamMin; } set { _foamMin = value; } }
+        public int foamMax { get { return _foamMax; } set { _foamMax = value; } }
+        public int bypassMin { get { return _bypassMin; } set { _bypassMin = value; } }
+        public int bypassMax { get { return _bypassMax; } set { _bypassMax = value; } }
+        public int milkBreakMin { get { return _milkBreakMin; } set { _milkBreakMin = value; } }
+        public int milkBreakMax { get { return _milkBreakMax; } set { _milkBreakMax = value; } }
         public bool hasWater { get { return waterMax > 0; } }
         public bool hasMilk { get { return milkMax > 0; } }
         public bool hasFoam { get { return foamMax > 0; } }
@@ -120,21 +120,21 @@ namespace SOLNOTEC.Devices
         }
     public class JuraFound
         {
-        private int aap;
-        private int aaq;
-        private int aar;
-        private string aam = string.Empty;
-        private string aan = string.Empty;
-        private string aao = string.Empty;
+        private int _article;
+        private int _machine;
+        private int _serial;
+        private string _address = string.Empty;
+        private string _firmware = string.Empty;
+        private string _name = string.Empty;
         public JuraFound()
             {
             }
-        public string address { get { return aam; } set { aam = value; } }
-        public string firmware { get { return aan; } set { aan = value; } }
-        public string name { get { return aao; } set { aao = value; } }
-        public int article { get { return aap; } set { aap = value; } }
-        public int machine { get { return aaq; } set { aaq = value; } }
-        public int serial { get { return aar; } set { aar = value; } }
+        public string address { get { return _address; } set { _address = value; } }
+        public string firmware { get { return _firmware; } set { _firmware = value; } }
+        public string name { get { return _name; } set { _name = value; } }
+        public int article { get { return _article; } set { _article = value; } }
+        public int machine { get { return _machine; } set { _machine = value; } }
+        public int serial { get { return _serial; } set { _serial = value; } }
         public static JuraFound parse(string address, byte[] d)
             {
             if (d == null || d.Length < 78)
