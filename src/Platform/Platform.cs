@@ -24,7 +24,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
         private readonly Dictionary<string, SOLNOTEC.SDK.Platform.CPLLCSDKPairedAppliance> juraDevices =
             new Dictionary<string, SOLNOTEC.SDK.Platform.CPLLCSDKPairedAppliance>();
 
-		static private SOLNOTEC.BaseClass.SOLNOTECBaseDevice claud = new SOLNOTEC.BaseClass.SOLNOTECBaseDevice()
+		static private SOLNOTEC.BaseClass.SOLNOTECBaseDevice platformDevice = new SOLNOTEC.BaseClass.SOLNOTECBaseDevice()
 			{
 				Name = "Coffee Maker",
 				URL = "192.168.0.70",
@@ -34,7 +34,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
         ///  This is the constructor for the control system device object.
         /// </summary>
         public Platform(DriverControllerCreationArgs args, DriverImplementationResources resources)
-			: base(args, resources, claud, EXT_MODULE, EXT_NAME)
+			: base(args, resources, platformDevice, EXT_MODULE, EXT_NAME)
         {
             try
             {
@@ -81,7 +81,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
             }
             getIO().onException = onException;
             getIO().addStep("config");
-            getIO().addLM(claud.URL);
+            getIO().addLM(platformDevice.URL);
             
             getIO().addString
             (
@@ -303,7 +303,7 @@ namespace SOLNOTEC.SDK.Jura.Platform
                 lock (juraDeviceLock)
                 {
                     jura.drinkNames = getDrinkNames();
-                    jura.Link(addresses, okey => saved.ContainsKey(okey) ? saved[okey] : _VALUE_EMPTY_STR, key, isTesting);
+                    jura.Link(addresses, id => saved.ContainsKey(id) ? saved[id] : _VALUE_EMPTY_STR, key, isTesting);
                 }
 
                 onEnd();
