@@ -41,7 +41,7 @@ namespace SOLNOTEC.SDK.Platform {
 		/// <summary>
 		/// Called from Link while the driver is unconfigured, so the Platform can pair it again.
 		/// </summary>
-		public Action<CPLLCSDKPlatformExtension> dcc;
+		public Action<CPLLCSDKPlatformExtension> onCandidate;
 
 		public event Action<string> onExtensionConsole;
 		public event Action<string, Exception> onExtensionException;
@@ -84,7 +84,7 @@ namespace SOLNOTEC.SDK.Platform {
 
 		public void candidate() {
 			onConsole?.Invoke($"Candidate {this.ControllerId} applied = {this.hasApplied}");
-			if (!this.hasApplied) this.dcc?.Invoke(this);
+			if (!this.hasApplied) this.onCandidate?.Invoke(this);
 		}
 		#endregion
 

@@ -480,7 +480,7 @@ namespace SOLNOTEC.SDK.Platform {
 
 			// Allow the extension to record itself as a pairing candidate.
 			if (paired is CPLLCSDKPlatformExtension cpx) {
-				cpx.dcc = this.recordCandidate;
+				cpx.onCandidate = this.recordCandidate;
 			}
 
 			paired.isTesting = this.isDebugging();
