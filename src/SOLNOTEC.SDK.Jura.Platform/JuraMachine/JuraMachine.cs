@@ -603,7 +603,7 @@ namespace SOLNOTEC.Devices
             byte[] limits = null;
 
             /* Field one is the recipe's own code. */
-            System.Func<int, int, int> v = (o, unit) => { int n = limits[o] * unit; return n; };
+            System.Func<int, int, int> v = (o, unit) => limits[o] * unit;
 
             string body = "RT" + drink.code.ToString("X2");
             string reply = request("+" + body + JuraWire.checksum(body), "Et", 4);

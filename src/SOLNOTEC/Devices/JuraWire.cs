@@ -132,12 +132,11 @@ namespace SOLNOTEC.Devices
             while(j < str.Length)
             {
                 char c = str[j];
-                sum += (int)c;
+                sum += c;
 
                 j++;
             }
-            j = (-1 - sum) & 0xff;
-            return j.ToString("X2");
+            return ((-1 - sum) & 0xff).ToString("X2");
         }
 
         public class Reader

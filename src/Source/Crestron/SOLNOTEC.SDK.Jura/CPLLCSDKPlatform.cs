@@ -318,7 +318,7 @@ namespace SOLNOTEC.SDK.Platform {
 			this.getDebugSwitch().onException = this.onException;
 
 			// Set to print to console if and only if required.
-			this.getDebugSwitch().onConsole = this.isDebugging() ? this.toConsole : (Action<string>)null;
+			this.getDebugSwitch().onConsole = this.isDebugging() ? this.toConsole : null;
 
 			// Establish a Debug Change handler to auto-detect a State Switch.  
 			this.getDebugSwitch().onChanged = this.debugSwitched;
@@ -340,12 +340,12 @@ namespace SOLNOTEC.SDK.Platform {
 			this.setDebugging(newState);
 
 			// Update our Internal Logger enabled state.
-			this.getDebugSwitch().onConsole = newState ? this.toConsole : (Action<string>)null;
+			this.getDebugSwitch().onConsole = newState ? this.toConsole : null;
 
 			onConsole?.Invoke($"[.cctr] Debug changed to {newState}");
 
 			// Update Transport Debugging State if we have that.
-			if (this.getIO() != null) this.getIO().onConsole = newState ? this.toConsole : (Action<string>)null;
+			if (this.getIO() != null) this.getIO().onConsole = newState ? this.toConsole : null;
 
 			// Send a message to any registered Paired Devices if we have a callback.
 			onPlatformDebug?.Invoke(newState);
@@ -541,7 +541,7 @@ namespace SOLNOTEC.SDK.Platform {
 					foreach (var key in ids) {
 						var current = ((CPLLCSDKPlatformExtension)this.getPairedDevices()[key]).Device;
 						var relay = (current as SOLNOTECRelayAsLight);
-						var outlet = (this.getPairedDevices()[key] is CPLLCSDKPairedOutlet ? current as SOLNOTECRelayDevice : (SOLNOTECRelayDevice)null);
+						var outlet = (this.getPairedDevices()[key] is CPLLCSDKPairedOutlet ? current as SOLNOTECRelayDevice : null);
 						if (relay != null && !this.isLightRelay(relay.Relay)) {
 							this.switchRelay(key, relay.Relay, false);
 							continue;
