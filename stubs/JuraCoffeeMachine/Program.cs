@@ -9,7 +9,7 @@ namespace JuraStandin
         public static void Main(string[] args)
         {
             JuraCoffeeMachine m = new JuraCoffeeMachine { log = Console.WriteLine };
-            int port = 51515;
+            int port = SOLNOTEC.Devices.JuraMachine.cPort;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 if (args[i] == "--port") port = int.Parse(args[i + 1]);
