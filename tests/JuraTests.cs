@@ -72,7 +72,7 @@ public class JuraTests
                 jm.pair(string.Empty);
                 Host.waitFor(() => errors.Count == 1);
                 Assert.Contains("enter the 4-digit PIN", errors[0]);
-                Assert.Equal("Wrongly paired", jm.statusText);
+                Host.waitFor(() => jm.statusText == "Wrongly paired");
 
                 jm.pair("9999");
                 Host.waitFor(() => errors.Count == 2);
@@ -198,10 +198,11 @@ public class JuraTests
             var events = new List<string>();
             entity(h, jm).EventRaised += (id, data) => { lock (events) events.Add(id); };
             m.setStatusBit(35, true);
-            Host.waitFor(() => jm.activeAlerts.Contains("Empty Waste Container"));
+            Host.waitFor(() => { lock (events) return events.Count == 1; });
             Assert.Equal("Empty Waste Container", jm.statusText);
             m.setStatusBit(40, true);
-            Host.waitFor(() => jm.activeAlerts.Count == 2);
+            Host.waitFor(() => { lock (events) return events.Count == 2; });
+            Assert.Equal(2, jm.activeAlerts.Count);
             Assert.Equal("Insert Filter", jm.statusText);
             lock (events) Assert.Equal(new[] { "Empty Waste Container", "Insert Filter" }, events);
 

@@ -25,7 +25,8 @@ public class LicenseTests
         var before = SOLNOTECFile.List(SOLNOTECLicensePaths.cExtensions, "*");
         var output = new StringWriter();
         var console = Console.Out;
-        Console.SetOut(TextWriter.Synchronized(output));
+        var sync = TextWriter.Synchronized(output);
+        Console.SetOut(sync);
         SOLNOTECFile.WriteAtomic(SOLNOTECLicensePaths.cDebug, driver, string.Empty);
         try
         {
@@ -35,7 +36,7 @@ public class LicenseTests
                 m.Start();
                 Host.waitFor(() => h.platform.isDebugging());
                 h.configure(new Dictionary<string, object> { { "Address", "127.0.0.1:" + m.Port }, { "PIN", m.pin }, { "LicenseID", "0123-4567-89AB-CDEF-0123-4567-89AB" } });
-                Host.waitFor(() => output.ToString().Contains("NO LICENSE"));
+                Host.waitFor(() => { lock (sync) return output.ToString().Contains("NO LICENSE"); });
                 Assert.False(h.platform.getLicenseKey().isLicensed);
                 Assert.Equal(before, SOLNOTECFile.List(SOLNOTECLicensePaths.cExtensions, "*"));
 
